@@ -35,8 +35,8 @@ namespace ReverseEnvVar
                     {
                         string path = args.Path;
 
-                        // The first variable in enumeration order whose value prefixes the path
-                        // wins, and that order is not sorted.
+                        // The first variable in enumeration order whose value prefixes the path up
+                        // to a separator wins, and that order is not sorted.
                         var dict = System.Environment.GetEnvironmentVariables();
                         foreach (System.Collections.DictionaryEntry item in dict)
                         {
@@ -50,7 +50,8 @@ namespace ReverseEnvVar
                                 // left as is.
                                 if (pv.Length < excPath.Length)
                                 {
-                                    if (excPath.Substring(0, pv.Length).ToLower() == pv.ToLower())
+                                    if (excPath.Substring(0, pv.Length).ToLower() == pv.ToLower()
+                                        && (excPath[pv.Length] == Path.DirectorySeparatorChar || pv.EndsWith(Path.DirectorySeparatorChar.ToString())))
                                     {
                                         path = "%" + item.Key + "%" + excPath.Substring(pv.Length);
                                         break;

@@ -75,6 +75,9 @@ namespace ReverseEnvVar.Tests
             // A path equal to the value, or under a value of three characters or fewer, stays.
             Assert.Equal("/rev/data", Copy("/rev/data", "DATA=/rev/data"));
             Assert.Equal("/rv/file.txt", Copy("/rv/file.txt", "DATA=/rv"));
+            // The value must end at a separator in the path, or end with one itself.
+            Assert.Equal("/rev/database/x", Copy("/rev/database/x", "DATA=/rev/data"));
+            Assert.Equal("%DATA%x", Copy("/rev/data/x", "DATA=/rev/data/"));
         }
 
         [Fact]
