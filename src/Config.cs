@@ -9,20 +9,18 @@ namespace ReverseEnvVar
         {
             // The config file sits beside the executable and shares its name, with a .json
             // extension.
-            string filePath = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), Path.GetFileNameWithoutExtension((System.Reflection.Assembly.GetEntryAssembly().Location)) + ".json");
+            string filePath = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), Path.GetFileNameWithoutExtension(System.Reflection.Assembly.GetEntryAssembly().Location) + ".json");
 
             // A missing file is first written with the defaults, so the user gets a template to
             // edit.
             if (!File.Exists(filePath))
             {
-                string s = JsonConvert.SerializeObject(new ConfigData());
-                File.WriteAllText(filePath, s);
+                File.WriteAllText(filePath, JsonConvert.SerializeObject(new ConfigData()));
             }
 
             string json = File.ReadAllText(filePath);
             // Properties absent from the JSON keep the defaults set in ConfigData.
-            ConfigData data = JsonConvert.DeserializeObject<ConfigData>(json);
-            return data;
+            return JsonConvert.DeserializeObject<ConfigData>(json);
         }
     }
 
