@@ -45,15 +45,14 @@ namespace ReverseEnvVar
                             // skipped so a drive root is not swapped for a variable.
                             if (pv.Length > 3)
                             {
-                                var excPath = args.Path;
                                 // The strict less-than means a path equal to a variable's value is
                                 // left as is.
-                                if (pv.Length < excPath.Length)
+                                if (pv.Length < args.Path.Length)
                                 {
-                                    if (excPath.Substring(0, pv.Length).ToLower() == pv.ToLower()
-                                        && (excPath[pv.Length] == Path.DirectorySeparatorChar || pv.EndsWith(Path.DirectorySeparatorChar.ToString())))
+                                    if (args.Path.Substring(0, pv.Length).ToLower() == pv.ToLower()
+                                        && (args.Path[pv.Length] == Path.DirectorySeparatorChar || pv.EndsWith(Path.DirectorySeparatorChar.ToString())))
                                     {
-                                        path = "%" + item.Key + "%" + excPath.Substring(pv.Length);
+                                        path = "%" + item.Key + "%" + args.Path.Substring(pv.Length);
                                         break;
                                     }
                                 }
