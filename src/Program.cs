@@ -105,12 +105,12 @@ namespace ReverseEnvVar
             if (File.Exists("belsavel-logo.ico"))
             {
                 var dir = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), @"telrotro\ReverseEnvVar");
-                var f1 = "belsavel-logo.ico";
+                var iconFile = "belsavel-logo.ico";
 
                 Directory.CreateDirectory(dir);
-                File.Copy(f1, Path.Combine(dir, f1), true);
+                File.Copy(iconFile, Path.Combine(dir, iconFile), true);
 
-                connectionKey.SetValue("Icon", Path.Combine(dir, f1));
+                connectionKey.SetValue("Icon", Path.Combine(dir, iconFile));
             }
 
             RegistryKey commandKey = connectionKey.CreateSubKey("command");
@@ -155,14 +155,14 @@ namespace ReverseEnvVar
             var args = m.Groups["args"].Value;
 
             // All quotes are stripped, so "-i" and -i are treated alike.
-            var cl1 = args.Replace("\"", "");
+            var unquotedArgs = args.Replace("\"", "");
 
-            ps.Install = cl1 == "-i" || cl1 == "/i";
-            ps.Unistall = cl1 == "-u" || cl1 == "/u";
+            ps.Install = unquotedArgs == "-i" || unquotedArgs == "/i";
+            ps.Unistall = unquotedArgs == "-u" || unquotedArgs == "/u";
 
             if (!ps.Install && !ps.Unistall)
             {
-                ps.Path = cl1;
+                ps.Path = unquotedArgs;
             }
 
             return ps;
